@@ -1,0 +1,66 @@
+namespace KEd3tevaBD.ServiceReference {
+    using System;
+    
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://kactus", ConfigurationName="ServiceReference.IKEd3tevaWCF", SessionMode=System.ServiceModel.SessionMode.Required)]
+    public interface IKEd3tevaWCF {
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_ApplyUpdates", ReplyAction="http://kactus/IKEd3tevaWCF/AS_ApplyUpdatesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_GetRecords", ReplyAction="http://kactus/IKEd3tevaWCF/AS_GetRecordsResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_DataRequest", ReplyAction="http://kactus/IKEd3tevaWCF/AS_DataRequestResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_DataRequest(string ProviderName, object[] Data);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKEd3tevaWCF/AS_GetProviderNamesResponse")]
+        object AS_GetProviderNames();
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_GetParams", ReplyAction="http://kactus/IKEd3tevaWCF/AS_GetParamsResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_RowRequest", ReplyAction="http://kactus/IKEd3tevaWCF/AS_RowRequestResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AS_Execute", ReplyAction="http://kactus/IKEd3tevaWCF/AS_ExecuteResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/ProgramLogin", ReplyAction="http://kactus/IKEd3tevaWCF/ProgramLoginResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/Generic", ReplyAction="http://kactus/IKEd3tevaWCF/GenericResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int Generic(object[] pDataIN, out object[] pDataOUT);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/BuscarFechaServidor", ReplyAction="http://kactus/IKEd3tevaWCF/BuscarFechaServidorResponse")]
+        System.DateTime BuscarFechaServidor();
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/ActualizarSalidas", ReplyAction="http://kactus/IKEd3tevaWCF/ActualizarSalidasResponse")]
+        void ActualizarSalidas(string pStCodProg);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/BuscarPathProgramaArreglo", ReplyAction="http://kactus/IKEd3tevaWCF/BuscarPathProgramaArregloResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void BuscarPathProgramaArreglo(object[] pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object[] pDataOUT);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/GenerarRMT", ReplyAction="http://kactus/IKEd3tevaWCF/GenerarRMTResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int GenerarRMT(object[] pDataIN);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/AsignaEmpresa", ReplyAction="http://kactus/IKEd3tevaWCF/AsignaEmpresaResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void AsignaEmpresa(object[] pDataIN);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKEd3tevaWCF/EjecutarSQL", ReplyAction="http://kactus/IKEd3tevaWCF/EjecutarSQLResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError);
+    }
+}
