@@ -105,6 +105,11 @@ namespace AppServer
             return Encoding.UTF8.GetString((byte[]) packet).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        private static List<string> Columns(string table)
+        {
+            return Service.Fetch("select name from pragma_table_info(@p1)", new object[] { table });
+        }
+
         private void CheckLogin()
         {
             if (this.user == null)
@@ -206,14 +211,14 @@ namespace AppServer
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             this.CheckLogin();
-            return string.Join("\n", Service.Fetch("select name from pragma_table_info(@p1)", new object[] { ProviderName }));
+            return string.Join("\n", Service.Columns(ProviderName));
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             this.CheckLogin();
             string key = Service.Lines(Row)[0].Split('\t')[0];
-            string column = Service.Fetch("select name from pragma_table_info(@p1)", new object[] { ProviderName })[0];
+            string column = Service.Columns(ProviderName)[0];
             List<string> rows = Service.Fetch("select * from " + ProviderName + " where " + column + " = @p1", new object[] { key });
             return rows.Count == 0 ? null : Service.Packet(rows);
         }
