@@ -50,15 +50,10 @@ namespace KEd3tevaBD
                 }
                 return obj4;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception3)
             {
-                this.InicializaServer();
-                object obj5 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj5 == null)
-                {
-                    return DBNull.Value;
-                }
-                return obj5;
+                // The server may have applied the delta already, so it is not sent again.
+                throw new COMException(exception3.GetType().FullName + this.Message);
             }
             catch (Exception exception2)
             {
@@ -367,7 +362,6 @@ namespace KEd3tevaBD
             object[] objArray2;
             int num2;
             object[] objArray3;
-            int num3;
             try
             {
                 objArray = (object[]) pDataIN;
@@ -390,13 +384,10 @@ namespace KEd3tevaBD
                 pDataOUT = objArray3;
                 return num2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception3)
             {
-                this.InicializaServer();
-                object[] obj3 = (object[]) pDataIN;
-                num3 = this.com.EjecutarSQL(obj3, out objArray3, out pStError);
-                pDataOUT = objArray3;
-                return num3;
+                // The server may have run the statement already, so it is not sent again.
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
             }
             catch (Exception exception4)
             {
@@ -533,7 +524,11 @@ namespace KEd3tevaBD
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
-            // Replaces the channel but does not close the old one.
+            // Replaces the channel and aborts the old one, which a reconnect finds dropped.
+            if (this.com != null)
+            {
+                ((System.ServiceModel.IClientChannel) this.com).Abort();
+            }
             this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKEd3tevaWCF>(valueA, valueB).Channel;
         }
 

@@ -5,9 +5,12 @@ namespace KEd3tevaBD.Tests
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using System.Reflection;
     using System.Runtime.InteropServices;
     using System.ServiceModel;
     using System.Text;
+    using System.Threading;
+    using Mono.Data.Sqlite;
     using Xunit;
 
     /// <summary>
@@ -100,6 +103,30 @@ namespace KEd3tevaBD.Tests
             return client;
         }
 
+        /// <summary>
+        /// Makes call time out on the client while the server waits two seconds for the database,
+        /// then applies the call; the caller must get a COMException. Returns once the server has
+        /// had time to apply it.
+        /// </summary>
+        private void TimesOutWhileServerApplies(KEd3teva client, Action call)
+        {
+            object channel = typeof(KEd3teva).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            ((IContextChannel) channel).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            SqliteConnection connection = new SqliteConnection("Data Source=" + this.server.Database);
+            connection.Open();
+            SqliteTransaction transaction = connection.BeginTransaction();
+            Thread unlock = new Thread(() =>
+            {
+                Thread.Sleep(2000);
+                transaction.Rollback();
+                connection.Close();
+            });
+            unlock.Start();
+            Assert.Throws<COMException>(call);
+            unlock.Join();
+            Thread.Sleep(1000);
+        }
+
         private static string Text(object packet)
         {
             return Encoding.UTF8.GetString((byte[]) packet);
@@ -123,6 +150,8 @@ namespace KEd3tevaBD.Tests
             KEd3teva client = this.ConnectWithTable("sql_job");
             Assert.Equal(new object[] { 1 }, KEd3tevaTests.Sql(client, "update sql_job set nombre = @p1 where id = @p2", "tres", 2));
             Assert.Equal(new object[] { "2\ttres" }, KEd3tevaTests.Sql(client, "select * from sql_job where id = @p1", 2));
+            this.TimesOutWhileServerApplies(client, () => KEd3tevaTests.Sql(client, "update sql_job set nombre = nombre || 'x' where id = 1"));
+            Assert.Equal(new object[] { "unox" }, KEd3tevaTests.Sql(this.Connect(this.server.Port), "select nombre from sql_job where id = 1"));
         }
 
         [Fact]
@@ -145,6 +174,8 @@ namespace KEd3tevaBD.Tests
             Assert.Equal(DBNull.Value, reply);
             Assert.Equal(0, errorCount);
             Assert.Equal(new object[] { "3\ttres", "4\tcuatro" }, KEd3tevaTests.Sql(client, "select * from updates_job where id > 2"));
+            this.TimesOutWhileServerApplies(client, () => client.AS_ApplyUpdates("updates_job", Encoding.UTF8.GetBytes("5\tcinco"), -1, out errorCount, ref this.ownerData));
+            Assert.Equal(new object[] { "5\tcinco" }, KEd3tevaTests.Sql(this.Connect(this.server.Port), "select * from updates_job where id > 4"));
         }
 
         [Fact]
