@@ -123,6 +123,9 @@ namespace KEd3tevaBD.Tests
             });
             unlock.Start();
             Assert.Throws<COMException>(call);
+            // .NET faults a session channel that timed out; Mono leaves it open, and closing it
+            // later upsets the server, so it is aborted as .NET would.
+            ((IClientChannel) channel).Abort();
             unlock.Join();
             Thread.Sleep(1000);
         }

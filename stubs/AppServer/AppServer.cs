@@ -7,6 +7,7 @@ namespace AppServer
     using System;
     using System.Collections.Generic;
     using System.ServiceModel;
+    using System.ServiceModel.Description;
     using System.Text;
     using System.Threading;
     using KEd3tevaBD.ServiceReference;
@@ -40,6 +41,8 @@ namespace AppServer
                 + "create table if not exists programas (codigo text, ruta text)", null);
             ServiceHost host = new ServiceHost(typeof(Service));
             host.AddServiceEndpoint(typeof(IKEd3tevaWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + port + "/IKEd3tevaWCF");
+            // Mono's default session limit is low, and a connection over it hangs while opening.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 100 });
             host.Open();
             return host;
         }
