@@ -110,8 +110,8 @@ namespace KEd3tevaBD.Tests
         /// </summary>
         private void TimesOutWhileServerApplies(KEd3teva client, Action call)
         {
-            object channel = typeof(KEd3teva).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
-            ((IContextChannel) channel).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            IClientChannel channel = (IClientChannel) typeof(KEd3teva).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            channel.OperationTimeout = TimeSpan.FromMilliseconds(500);
             SqliteConnection connection = new SqliteConnection("Data Source=" + this.server.Database);
             connection.Open();
             SqliteTransaction transaction = connection.BeginTransaction();
@@ -125,7 +125,7 @@ namespace KEd3tevaBD.Tests
             Assert.Throws<COMException>(call);
             // .NET faults a session channel that timed out; Mono leaves it open, and closing it
             // later upsets the server, so it is aborted as .NET would.
-            ((IClientChannel) channel).Abort();
+            channel.Abort();
             unlock.Join();
             Thread.Sleep(1000);
         }
