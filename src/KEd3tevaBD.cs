@@ -22,14 +22,14 @@ namespace KEd3tevaBD
                 // COMException because the legacy COM client sees only HRESULT errors. The order
                 // of the catch blocks matters: FaultException derives from CommunicationException,
                 // so it must be caught first or it would trigger a reconnect.
-                object obj3 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null reply becomes DBNull so the COM caller gets an empty variant it can test,
                 // not a null reference.
-                if (obj3 == null)
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj3;
+                return result;
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -43,21 +43,21 @@ namespace KEd3tevaBD
                 // the saved valueA/valueB, logs in again with the saved login data, and retries
                 // once. A second failure propagates as a raw WCF exception, not a COMException.
                 this.InicializaServer();
-                object obj4 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj4 == null)
+                object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj4;
+                return result;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 // The server may have applied the delta already, so it is not sent again.
-                throw new COMException(exception3.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                throw new COMException(exception2.GetType().FullName + exception2.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -88,13 +88,13 @@ namespace KEd3tevaBD
                 this.InicializaServer();
                 return this.com.AS_DataRequest(ProviderName, objArray);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -108,17 +108,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.Message);
+                throw new COMException(exception.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -137,13 +137,13 @@ namespace KEd3tevaBD
                 this.InicializaServer();
                 return this.com.AS_GetParams(ProviderName, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -162,13 +162,13 @@ namespace KEd3tevaBD
                 this.InicializaServer();
                 return this.com.AS_GetProviderNames();
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -197,11 +197,11 @@ namespace KEd3tevaBD
             }
             try
             {
-                object obj3 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 // Params is reset to an empty string on return. The caller never gets back the
                 // updated parameter array from the service.
                 Params = "";
-                return obj3;
+                return result;
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -212,20 +212,20 @@ namespace KEd3tevaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                object obj4 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return obj4;
+                return result;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object obj5 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return obj5;
+                return result;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                throw new COMException(exception2.GetType().FullName + exception2.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -244,13 +244,13 @@ namespace KEd3tevaBD
                 this.InicializaServer();
                 return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -264,17 +264,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -289,17 +289,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -313,17 +313,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -340,17 +340,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -384,14 +384,14 @@ namespace KEd3tevaBD
                 pDataOUT = objArray3;
                 return num2;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 // The server may have run the statement already, so it is not sent again.
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -419,17 +419,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + this.Message);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -444,17 +444,17 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -495,24 +495,24 @@ namespace KEd3tevaBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (System.ServiceModel.CommunicationException exception2)
+            catch (System.ServiceModel.CommunicationException exception)
             {
                 // Connection failures are reported through the out parameters with result 0
                 // instead of a COM error. InicializaServer depends on this so that a retry still
                 // happens.
                 p_data_out = 0;
-                p_txtError = exception2.Message;
+                p_txtError = exception.Message;
                 return 0;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 p_data_out = 0;
-                p_txtError = exception3.Message;
+                p_txtError = exception.Message;
                 return 0;
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.Message);
+                throw new COMException(exception.Message);
             }
         }
 
