@@ -63,21 +63,21 @@ namespace KEd3tevaBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] objArray;
+            object[] dataArray;
             // A COM caller passes DBNull for a missing array. It is replaced with a one-element
             // array holding an empty string, so the service gets a non-empty array. Any other
             // non-array value fails the cast with InvalidCastException, outside the try block.
             if (!(Data is DBNull))
             {
-                objArray = (object[]) Data;
+                dataArray = (object[]) Data;
             }
             else
             {
-                objArray = new object[] { "" };
+                dataArray = new object[] { "" };
             }
             try
             {
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.com.AS_DataRequest(ProviderName, dataArray);
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -86,7 +86,7 @@ namespace KEd3tevaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.com.AS_DataRequest(ProviderName, dataArray);
             }
             catch (TimeoutException exception)
             {
@@ -282,8 +282,7 @@ namespace KEd3tevaBD
         {
             try
             {
-                object[] objArray = (object[]) pDataIN;
-                this.com.AsignaEmpresa(objArray);
+                this.com.AsignaEmpresa((object[]) pDataIN);
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -331,10 +330,9 @@ namespace KEd3tevaBD
         {
             try
             {
-                object[] programaArray = (object[]) pArrPrograma;
-                object[] objArray;
-                this.com.BuscarPathProgramaArreglo(programaArray, pStParams, pStTipUsua, pStCodUsua, out objArray);
-                pDataOUT = objArray;
+                object[] dataOutArray;
+                this.com.BuscarPathProgramaArreglo((object[]) pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOutArray);
+                pDataOUT = dataOutArray;
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -356,18 +354,12 @@ namespace KEd3tevaBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] objArray;
-            int num;
-            object[] obj2;
-            object[] objArray2;
-            int num2;
-            object[] objArray3;
             try
             {
-                objArray = (object[]) pDataIN;
-                num = this.com.EjecutarSQL(objArray, out objArray2, out pStError);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataOutArray;
+                int result = this.com.EjecutarSQL((object[]) pDataIN, out dataOutArray, out pStError);
+                pDataOUT = dataOutArray;
+                return result;
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -376,13 +368,12 @@ namespace KEd3tevaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                // The cast is repeated because the variable from the try block is not available
-                // here. A bad cast therefore throws InvalidCastException in the try block and is
-                // reported through the last catch.
-                obj2 = (object[]) pDataIN;
-                num2 = this.com.EjecutarSQL(obj2, out objArray3, out pStError);
-                pDataOUT = objArray3;
-                return num2;
+                // A bad cast never gets here: it throws InvalidCastException in the try block and
+                // is reported through the last catch.
+                object[] dataOutArray;
+                int result = this.com.EjecutarSQL((object[]) pDataIN, out dataOutArray, out pStError);
+                pDataOUT = dataOutArray;
+                return result;
             }
             catch (TimeoutException exception)
             {
@@ -397,23 +388,23 @@ namespace KEd3tevaBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] objArray;
+            object[] dataInArray;
             // DBNull input is sent as { "" }, the same as in AS_DataRequest. A non-array value
             // throws before the try block.
             if (pDataIN is DBNull)
             {
-                objArray = new object[] { "" };
+                dataInArray = new object[] { "" };
             }
             else
             {
-                objArray = (object[]) pDataIN;
+                dataInArray = (object[]) pDataIN;
             }
             try
             {
-                object[] objArray2;
-                int num = this.com.Generic(objArray, out objArray2);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataOutArray;
+                int result = this.com.Generic(dataInArray, out dataOutArray);
+                pDataOUT = dataOutArray;
+                return result;
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -437,8 +428,7 @@ namespace KEd3tevaBD
         {
             try
             {
-                object[] objArray = (object[]) pDataIN;
-                return this.com.GenerarRMT(objArray);
+                return this.com.GenerarRMT((object[]) pDataIN);
             }
             catch (System.ServiceModel.FaultException exception)
             {
@@ -485,11 +475,10 @@ namespace KEd3tevaBD
                 // The raw input is saved before the call so InicializaServer can replay this login
                 // after a reconnect. It is stored even if the call below fails.
                 this.g_data_in = p_data_in;
-                object[] pDataIN = (object[]) p_data_in;
-                object[] objArray;
-                int num = this.com.ProgramLogin(pDataIN, out objArray, out p_txtError);
-                p_data_out = objArray;
-                return num;
+                object[] dataOutArray;
+                int result = this.com.ProgramLogin((object[]) p_data_in, out dataOutArray, out p_txtError);
+                p_data_out = dataOutArray;
+                return result;
             }
             catch (System.ServiceModel.FaultException exception)
             {
