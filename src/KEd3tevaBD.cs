@@ -18,10 +18,10 @@ namespace KEd3tevaBD
         {
             try
             {
-                // Checked exceptions (WCF faults, dropped connections, timeouts) are turned into
-                // COMException because the legacy COM client sees only HRESULT errors. The order
-                // of the catch blocks matters: FaultException derives from CommunicationException,
-                // so it must be caught first or it would trigger a reconnect.
+                // WCF faults, dropped connections and timeouts are turned into COMException because
+                // the legacy COM client sees only HRESULT errors. The order of the catch blocks
+                // matters: FaultException derives from CommunicationException, so it must be caught
+                // first or it would trigger a reconnect.
                 object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null reply becomes DBNull so the COM caller gets an empty variant it can test,
                 // not a null reference.
@@ -186,8 +186,8 @@ namespace KEd3tevaBD
             {
                 Params = "";
             }
-            object[] paramsArray = null;
-            if ((Params is object[]) && !(Params is DBNull))
+            object[] paramsArray;
+            if (Params is object[])
             {
                 paramsArray = (object[]) Params;
             }
